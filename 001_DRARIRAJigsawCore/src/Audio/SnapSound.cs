@@ -30,12 +30,12 @@ public static class SnapSound
         using MemoryStream stream = new(44 + dataSize);
         using BinaryWriter writer = new(stream);
 
-        writer.Write("RIFF"u8);
+        writer.Write("RIFF"u8.ToArray());
         // The RIFF size counts everything after this field: the 44-byte header minus 8, plus the
         // data.
         writer.Write(36 + dataSize);
-        writer.Write("WAVE"u8);
-        writer.Write("fmt "u8);
+        writer.Write("WAVE"u8.ToArray());
+        writer.Write("fmt "u8.ToArray());
         writer.Write(16); // PCM fmt chunk size
         writer.Write((short)1); // PCM
         writer.Write((short)1); // mono
@@ -43,7 +43,7 @@ public static class SnapSound
         writer.Write(SampleRate * sizeof(short)); // byte rate
         writer.Write((short)sizeof(short)); // block align
         writer.Write((short)16); // bits per sample
-        writer.Write("data"u8);
+        writer.Write("data"u8.ToArray());
         writer.Write(dataSize);
 
         foreach (double sample in samples)
