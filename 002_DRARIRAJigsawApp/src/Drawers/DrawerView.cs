@@ -106,7 +106,7 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
     public int SelectionCount => _selection.Count;
 
     /// <summary>A piece cell at the current scale.</summary>
-    int CellSize => LogicalToDeviceUnits(80);
+    int CellSize => this.LogicalToDeviceUnits(80);
 
     /// <summary>The number of whole cells per row, based on the canvas width, never fewer than one.</summary>
     int ColumnCount => global::System.Math.Max(1, ClientSize.Width / CellSize);
@@ -197,7 +197,7 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
 
         if (_isDropTarget)
         {
-            using var pen = new global::System.Drawing.Pen(DropColor, LogicalToDeviceUnits(3));
+            using var pen = new global::System.Drawing.Pen(DropColor, this.LogicalToDeviceUnits(3));
             // The inset and the 3-pixel reduction keep the wide outline inside the client area.
             graphics.DrawRectangle(pen, 1, 1, ClientSize.Width - 3, ClientSize.Height - 3);
         }

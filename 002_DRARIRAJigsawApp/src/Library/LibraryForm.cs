@@ -118,7 +118,7 @@ internal sealed class LibraryForm : Form
 
         // Tile width follows the screen scaling but is capped at 256 pixels, with a 4:3 height,
         // e.g. 200 logical pixels at 150% gives 256 × 192 rather than 300 × 225.
-        int imageWidth = Math.Min(256, LogicalToDeviceUnits(200));
+        int imageWidth = Math.Min(256, this.LogicalToDeviceUnits(200));
         _tiles.ColorDepth = ColorDepth.Depth32Bit;
         _tiles.ImageSize = new Size(imageWidth, imageWidth * 3 / 4);
 
@@ -396,7 +396,6 @@ internal sealed class LibraryForm : Form
         {
             Description = "Choose the bundle folder for " + UiHelpers.CountOf(ids.Count, "puzzle") +
                           " (the Puzzles folder of the app project).",
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = true
         };
 

@@ -409,7 +409,7 @@ sealed class PuzzleForm : Form
         (double width, double height) = GetScrambleBoard();
         PuzzleState state = Scrambler.Scramble(Manifest, _options.RotatePieces, new Random(), width, height);
         _session.Restart(state);
-        _session.ResizeBoard(width, height, spreadPieces: true, widthToHeight: GetWindowShape());
+        _session.ResizeBoard(width, height, coverPieces: true, shape: GetWindowShape());
         // Marks the new board as a fresh scramble, so later resizes size it for the scramble until
         // a piece is touched.
         _spreadScramble = true;
@@ -784,7 +784,7 @@ sealed class PuzzleForm : Form
         // shape.
         Size size = form.FitPicture(new Size(board.Width * 2 / 5, board.Height * 2 / 5));
         // The 12-unit gap is scaled to the monitor's DPI.
-        int gap = LogicalToDeviceUnits(12);
+        int gap = this.LogicalToDeviceUnits(12);
         return new Rectangle(board.Right - size.Width - gap, board.Top + gap, size.Width, size.Height);
     }
 
@@ -967,9 +967,9 @@ sealed class PuzzleForm : Form
                 // changes.
                 _fitted = true;
             }
-            // Pieces are only spread over a resized board when it is not a fresh scramble; the
-            // scramble is spread by its own call below.
-            if (_session.ResizeBoard(width, height, spreadPieces: !spread, widthToHeight: GetWindowShape()))
+            // The board only grows to cover the pieces when it is not a fresh scramble; the
+            // scramble is spread over it by its own call below.
+            if (_session.ResizeBoard(width, height, coverPieces: !spread, shape: GetWindowShape()))
             {
                 _board.RefreshSize();
             }
