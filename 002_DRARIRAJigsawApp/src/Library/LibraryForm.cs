@@ -152,7 +152,8 @@ internal sealed class LibraryForm : Form
         _emptyLabel.DragEnter += OnPictureDragOver;
         _emptyLabel.DragOver += OnPictureDragOver;
         _emptyLabel.DragDrop += OnPictureDrop;
-        _listView.Controls.Add(_emptyLabel);
+        // Over the list rather than inside it: Mono's list view covers its children with its own.
+        Controls.Add(_emptyLabel);
 
         // Added in reverse order, so the toolstrip ends up above and the status bar below.
         Controls.Add(_listView);
