@@ -13,7 +13,7 @@ internal sealed class DrawerSlide : Panel
     private const int SlideFrames = 8;
 
     private readonly Label _title = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(6, 0, 0, 0) };
-    private readonly Label _hint = new() { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(6, 2, 6, 6), ForeColor = SystemColors.GrayText };
+    private readonly Label _hint = new() { Dock = DockStyle.Top, Height = 48, Padding = new Padding(6, 2, 6, 6), ForeColor = SystemColors.GrayText };
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 15 };
     private Rectangle _area;
     private bool _open;
@@ -87,7 +87,6 @@ internal sealed class DrawerSlide : Panel
     {
         _title.Text = title;
         _hint.Text = hint;
-        _hint.MaximumSize = new Size(Math.Max(1, Width - GripWidth - 2), 0);
     }
 
     protected override void Dispose(bool disposing)
@@ -133,7 +132,6 @@ internal sealed class DrawerSlide : Panel
         // Dragging the left edge leftwards widens the drawer; the right edge stays put.
         var width = Math.Clamp(_widthAtDragStart + start - Cursor.Position.X, MinimumWidth, Math.Max(MinimumWidth, _area.Width));
         SetBounds(_area.Right - width, _area.Top, width, _area.Height);
-        _hint.MaximumSize = new Size(Math.Max(1, width - GripWidth - 2), 0);
     }
 
     private void EndResize()

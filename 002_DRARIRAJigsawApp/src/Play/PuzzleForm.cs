@@ -213,16 +213,19 @@ sealed class PuzzleForm : Form
         {
             _recoverWatcher.Stop();
             _clock.Dispose();
-
-            // This font was created for the status strip and is owned by this form, so it is
-            // disposed here with the other resources.
-            _completeLabel.Font.Dispose();
             _pictureForm?.Dispose();
             _picture?.Dispose();
             _images.Dispose();
         }
 
         base.Dispose(disposing);
+
+        if (disposing)
+        {
+            // This font was created for the status strip and is owned by this form. It goes after
+            // the strip, whose labels Mono still measures with it while taking them down.
+            _completeLabel.Font.Dispose();
+        }
     }
 
     // ---- layout ------------------------------------------------------------
