@@ -285,7 +285,7 @@ internal sealed class LibraryForm : Form
         _emptyLabel.Text = manifests.Count == 0
             ? "No puzzles yet.\n\nClick New Puzzle, or drop a picture here, to cut it into pieces."
             : "No puzzles match the filter.";
-        // The label sits inside the list view and covers it only while no item is shown; its text
+        // The label lies over the list view and covers it only while no item is shown; its text
         // tells apart an empty library from a filter that hides everything.
         _emptyLabel.Visible = _listView.Items.Count == 0;
 
