@@ -36,19 +36,10 @@ public static class JsonFile
     /// <summary>Rewrites the file without indentation; a missing file is left missing.</summary>
     public static void Compact(string path)
     {
-        if (!File.Exists(path))
+        using var document = Read<JsonDocument>(path);
+        if (document is not null)
         {
-            return;
-        }
-
-        try
-        {
-            using var document = JsonDocument.Parse(File.ReadAllBytes(path));
             WriteAll(path, JsonSerializer.SerializeToUtf8Bytes(document.RootElement));
-        }
-        catch (JsonException exception)
-        {
-            throw new InvalidDataException($"{Path.GetFileName(path)} is damaged: {exception.Message}", exception);
         }
     }
 

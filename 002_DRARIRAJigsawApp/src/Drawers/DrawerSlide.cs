@@ -97,6 +97,12 @@ internal sealed class DrawerSlide : Panel
         }
 
         base.Dispose(disposing);
+
+        if (disposing)
+        {
+            // After the title itself, which may still measure its text with the font on the way out.
+            _title.Font.Dispose();
+        }
     }
 
     private void Slide()
