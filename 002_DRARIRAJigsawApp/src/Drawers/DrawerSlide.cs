@@ -13,7 +13,7 @@ internal sealed class DrawerSlide : Panel
     private const int SlideFrames = 8;
 
     private readonly Label _title = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(6, 0, 0, 0) };
-    private readonly Label _hint = new() { Dock = DockStyle.Top, Height = 48, Padding = new Padding(6, 2, 6, 6), ForeColor = SystemColors.GrayText };
+    private readonly Label _hint = new() { Dock = DockStyle.Top, Padding = new Padding(6, 2, 6, 6), ForeColor = SystemColors.GrayText };
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 15 };
     private Rectangle _area;
     private bool _open;
@@ -48,6 +48,7 @@ internal sealed class DrawerSlide : Panel
         Controls.Add(header);
         Controls.Add(grip);
 
+        _hint.Resize += (_, _) => FitHint();
         _timer.Tick += (_, _) => Slide();
     }
 
@@ -87,6 +88,7 @@ internal sealed class DrawerSlide : Panel
     {
         _title.Text = title;
         _hint.Text = hint;
+        FitHint();
     }
 
     protected override void Dispose(bool disposing)
@@ -104,6 +106,9 @@ internal sealed class DrawerSlide : Panel
             _title.Font.Dispose();
         }
     }
+
+    /// <summary>Makes the hint as tall as its words need, wrapped at its width, so none is cut off.</summary>
+    private void FitHint() => _hint.Height = _hint.GetPreferredSize(new Size(_hint.Width, 0)).Height;
 
     private void Slide()
     {
