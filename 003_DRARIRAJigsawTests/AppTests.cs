@@ -52,6 +52,44 @@ public sealed class AppTests : IDisposable
     }
 
     [Fact]
+    public void ATurnEndsWherePiecesRestAtAZoomBetweenPixels()
+    {
+        var session = _test.Open();
+        using var images = new PieceImageCache(_test.Library, session.Manifest);
+        using var form = new Form { ClientSize = new Size(800, 600) };
+        var board = new BoardCanvas(session, images) { Zoom = 0.75f };
+        form.Controls.Add(board);
+        form.Show();
+        // A pivot whose centre falls between two pixels at this zoom.
+        var piece = session.Pieces.First(piece => Math.Abs((piece.X * 0.75) % 1 - 0.5) < 0.3);
+        var mouseDown = typeof(BoardCanvas).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        mouseDown.Invoke(board, [new MouseEventArgs(MouseButtons.Right, 1, (int)(piece.X * 0.75), (int)(piece.Y * 0.75), 0)]);
+
+        // Past the turn's length its last frame is drawn at angle 0; the next press finishes it.
+        Thread.Sleep(TurnAnimation.DurationMilliseconds + 50);
+        using var turning = Paint(board);
+        mouseDown.Invoke(board, [new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)]);
+        using var resting = Paint(board);
+
+        int differing = 0;
+        for (int y = 0; y < turning.Height; y++)
+        {
+            for (int x = 0; x < turning.Width; x++)
+            {
+                differing += turning.GetPixel(x, y) == resting.GetPixel(x, y) ? 0 : 1;
+            }
+        }
+        Assert.Equal(0, differing);
+    }
+
+    private static Bitmap Paint(Control control)
+    {
+        var bitmap = new Bitmap(control.Width, control.Height);
+        control.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+        return bitmap;
+    }
+
+    [Fact]
     public void NewPuzzleDialogCutsTheDroppedPicture()
     {
         var picture = _test.DrawPicture(Color.Green, Color.Yellow, "Meadow.png");

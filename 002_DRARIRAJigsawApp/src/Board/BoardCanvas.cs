@@ -513,7 +513,7 @@ internal sealed class BoardCanvas : Control
         graphics.InterpolationMode = InterpolationMode.Bilinear;
         // Drawing is done about the pivot centre, so the bounds are shifted by the same rounded
         // pivot pixel to stay aligned.
-        graphics.TranslateTransform((float)(_turnPivot.X * Zoom), (float)(_turnPivot.Y * Zoom));
+        graphics.TranslateTransform((float)Math.Round(_turnPivot.X * Zoom), (float)Math.Round(_turnPivot.Y * Zoom));
         graphics.RotateTransform(_turn.Angle);
         foreach (var piece in _session.Pieces)
         {
