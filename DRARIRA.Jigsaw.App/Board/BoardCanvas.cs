@@ -133,9 +133,9 @@ internal sealed class BoardCanvas : Control
                 continue;
             }
             var bounds = GetPieceBounds(piece);
-            // Inflated by 3 so an outline drawn up to HighlightWidth pixels outside the bounds
-            // still repaints when only that edge is in the clip.
-            if (!Rectangle.Inflate(bounds, 3, 3).IntersectsWith(clip))
+            // Inflated by HighlightWidth so an outline drawn up to that many pixels outside the
+            // bounds still repaints when only that edge is in the clip.
+            if (!Rectangle.Inflate(bounds, HighlightWidth, HighlightWidth).IntersectsWith(clip))
             {
                 continue;
             }

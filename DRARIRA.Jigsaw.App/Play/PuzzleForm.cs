@@ -94,7 +94,7 @@ sealed class PuzzleForm : Form
         _board.PiecesChanged += (_, _) => OnPiecesChanged();
         // The step down is the inverse of ZoomStep, so one wheel notch in and one out return to
         // the same zoom.
-        _board.ZoomRequested += (_, direction) => ZoomBy(direction > 0 ? ZoomStep : 1f / 1.25f);
+        _board.ZoomRequested += (_, direction) => ZoomBy(direction > 0 ? ZoomStep : 1f / ZoomStep);
         _board.SelectionChanged += (_, _) => ShowSelection(_board.SelectionCount, "on the board");
         _boardHost.Resize += (_, _) => OnBoardAreaResized();
         // The drawer floats over the board area rather than being docked, so it has to be placed
@@ -603,7 +603,7 @@ sealed class PuzzleForm : Form
 
     void UpdateDrawerCounts()
     {
-        for (int drawer = 0; drawer < 2; drawer++)
+        for (int drawer = 0; drawer < PieceState.DrawerCount; drawer++)
         {
             _tabs.SetCount(drawer, _session.GetDrawerPieces(drawer).Count);
         }

@@ -158,7 +158,7 @@ public sealed class PuzzleSession
     {
         ArgumentNullException.ThrowIfNull(piece);
         ArgumentOutOfRangeException.ThrowIfNegative(drawer);
-        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(drawer, 2);
+        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(drawer, PieceState.DrawerCount);
 
         // Filing a piece into the drawer it is already in counts no move. A piece in the other
         // drawer is a group of one, so it can move between drawers.
@@ -196,7 +196,7 @@ public sealed class PuzzleSession
         ArgumentNullException.ThrowIfNull(piece);
         if (piece.IsOnBoard) return;
 
-        piece.Drawer = -1;
+        piece.Drawer = PieceState.OnBoard;
         piece.DrawerSlot = 0;
         piece.X = Math.Clamp(x, 0, BoardWidth);
         piece.Y = Math.Clamp(y, 0, BoardHeight);

@@ -55,8 +55,8 @@ public static class BoardColorPicker
 
         var hue = FindFurthestHue(hues);
 
-        // The centre of the bin: bin 12 gives 12 × 10 + 5 = 125 degrees.
-        return FromHsl(hue * 10 + (HueBins / 36.0 * 10) / 2, BoardSaturation, lightness);
+        // The centre of the bin: bin 12 gives 12.5 × 10 = 125 degrees.
+        return FromHsl((hue + 0.5) * 360.0 / HueBins, BoardSaturation, lightness);
     }
 
     /// <summary>
