@@ -77,11 +77,11 @@ namespace DRARIRA.Jigsaw.App.Board
 
         public Bitmap GetTurned(int index, int rotation, bool joined = false)
         {
-            var turned = GetUpright(index, joined);
+            var upright = GetUpright(index, joined);
 
             if (rotation == 0)
             {
-                return turned;
+                return upright;
             }
 
             var key = GetKey(index, rotation, joined);
@@ -91,7 +91,7 @@ namespace DRARIRA.Jigsaw.App.Board
                 return cached;
             }
 
-            var image = (Bitmap)turned.Clone();
+            var image = (Bitmap)upright.Clone();
             // Rotation 0 returned earlier; any value other than 1 or 2 is treated as a quarter
             // turn the other way (3).
             image.RotateFlip(rotation switch

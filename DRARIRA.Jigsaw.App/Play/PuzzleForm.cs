@@ -793,8 +793,8 @@ sealed class PuzzleForm : Form
 
     void KeepPictureBounds(PictureForm form)
     {
-        Rectangle b = form.Bounds;
-        _options.PictureBounds = new WindowBounds { X = b.X, Y = b.Y, Width = b.Width, Height = b.Height };
+        Rectangle bounds = form.Bounds;
+        _options.PictureBounds = new WindowBounds { X = bounds.X, Y = bounds.Y, Width = bounds.Width, Height = bounds.Height };
         SaveLayout();
     }
 

@@ -74,12 +74,12 @@ public sealed class PuzzleSession
             if (IsSolved)
                 return 100;
 
-            var worst = _pieces.Count - 1;
+            var possibleJoins = _pieces.Count - 1;
             // Each join merges two groups and lowers the distinct count by one, so this counts the
             // joins made. For example, 10 pieces in 4 groups give 6 of a possible 9 joins, about
             // 66.67. Pieces in drawers keep their own ids and count as unjoined.
-            var remaining = _pieces.Count - _pieces.Select(p => p.GroupId).Distinct().Count();
-            return worst > 0 ? Math.Min(MostBeforeSolved, 100.0 * remaining / worst) : 0;
+            var joins = _pieces.Count - _pieces.Select(p => p.GroupId).Distinct().Count();
+            return possibleJoins > 0 ? Math.Min(MostBeforeSolved, 100.0 * joins / possibleJoins) : 0;
         }
     }
 
@@ -215,18 +215,18 @@ public sealed class PuzzleSession
         if (take.Count == 0) return false;
 
         // A near-square grid is used. For example, 10 pieces give 4 columns and 3 rows.
-        var width = (int)Math.Ceiling(Math.Sqrt(take.Count));
-        var height = (int)Math.Ceiling(take.Count / (double)width);
+        var columns = (int)Math.Ceiling(Math.Sqrt(take.Count));
+        var rows = (int)Math.Ceiling(take.Count / (double)columns);
         var cell = Math.Max(Manifest.PieceWidth, Manifest.PieceHeight);
-        var left = x - (width - 1) * cell / 2.0;
-        var top = y - (height - 1) * cell / 2.0;
+        var left = x - (columns - 1) * cell / 2.0;
+        var top = y - (rows - 1) * cell / 2.0;
         // This keeps the whole grid on the board. When the grid is wider than the board, it starts
         // at 0.
-        left = Math.Clamp(left, 0, Math.Max(0, BoardWidth - (width - 1) * cell));
-        top = Math.Clamp(top, 0, Math.Max(0, BoardHeight - (height - 1) * cell));
+        left = Math.Clamp(left, 0, Math.Max(0, BoardWidth - (columns - 1) * cell));
+        top = Math.Clamp(top, 0, Math.Max(0, BoardHeight - (rows - 1) * cell));
 
         for (var i = 0; i < take.Count; i++)
-            TakeFromDrawer(take[i], left + i % width * cell, top + i / width * cell);
+            TakeFromDrawer(take[i], left + i % columns * cell, top + i / columns * cell);
 
         // The whole lot counts as a single move through DropGroups.
         return DropGroups(take);

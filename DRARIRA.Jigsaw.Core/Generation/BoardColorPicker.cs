@@ -165,10 +165,10 @@ public static class BoardColorPicker
 
             for (var bin = 0; bin < HueBins; bin++)
             {
-                var degrees = BinDistance(candidate, bin) * Math.PI / 180;
+                var radians = BinDistance(candidate, bin) * Math.PI / 180;
                 // Raised cosine: 1 at the same hue, 0.5 at 90 degrees, 0 at the opposite one, and
                 // squared below so near colours dominate.
-                var weight = (1 + Math.Cos(degrees)) / 2;
+                var weight = (1 + Math.Cos(radians)) / 2;
 
                 pull += hues[bin] * weight * weight;
             }
@@ -204,9 +204,9 @@ public static class BoardColorPicker
 
             // With smoothing 2 each candidate sums five bins; outside the range the end bin is
             // counted again.
-            for (var last = -LightnessSmoothing; last <= LightnessSmoothing; last++)
+            for (var offset = -LightnessSmoothing; offset <= LightnessSmoothing; offset++)
             {
-                pixels += lightnesses[Math.Clamp(candidate + last, 0, LightnessBins - 1)];
+                pixels += lightnesses[Math.Clamp(candidate + offset, 0, LightnessBins - 1)];
             }
 
             var distance = Math.Abs((candidate + 0.5) / LightnessBins - meanLightness);
