@@ -281,7 +281,7 @@ namespace DRARIRA.Jigsaw.App.Board
             // Returns the upright piece outline from its edges, cell size and margin.
             using var path = PieceShape.CreatePath(_manifest.GetEdges(row, column), _manifest.CellWidth,
                 _manifest.CellHeight, _manifest.Margin);
-            using var brush = new TextureBrush(_picture!, WrapMode.Clamp);
+            using var brush = new TextureBrush(_picture, WrapMode.Clamp);
             using var outline = (GraphicsPath)path.Clone();
             using var halo = new Pen(Color.Black, 2.5f);
             using var outlinePen = new Pen(_cutColor, 1f);

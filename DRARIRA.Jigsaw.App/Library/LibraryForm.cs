@@ -315,7 +315,7 @@ internal sealed class LibraryForm : Form
         _tiles.Images.Add(manifest.Id, tile);
 
         string openNote = _openPuzzles.ContainsKey(manifest.Id) ? "\nOpen now" : string.Empty;
-        var item = new ListViewItem(manifest.Name, manifest.Id)
+        return new ListViewItem(manifest.Name, manifest.Id)
         {
             Tag = manifest,
             Group = manifest.Status == PuzzleStatus.Solved ? _solvedGroup : _outstandingGroup,
@@ -327,7 +327,6 @@ internal sealed class LibraryForm : Form
                           (manifest.SolvedUtc.HasValue ? "\nSolved: " + UiHelpers.FormatDate(manifest.SolvedUtc) : string.Empty) +
                           "\nFrom: " + manifest.OriginalFileName + openNote
         };
-        return item;
     }
 
     private void ClearTiles()

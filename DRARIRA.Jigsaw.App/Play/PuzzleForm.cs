@@ -842,8 +842,8 @@ sealed class PuzzleForm : Form
         }
 
         // Example: a 1600 by 900 client on a 3200 by 1200 board gives min(0.5, 0.75) = 0.5.
-        float fit = (float)Math.Min((double)client.Width / _session.BoardWidth,
-            (double)client.Height / _session.BoardHeight);
+        float fit = (float)Math.Min(client.Width / _session.BoardWidth,
+            client.Height / _session.BoardHeight);
         // The 0.999 factor keeps the fitted board just inside the client, so rounding does not
         // bring up scroll bars.
         SetZoom(fit * 0.999f);
@@ -883,8 +883,8 @@ sealed class PuzzleForm : Form
         PointF middle = ToBoard(new Point(client.Width / 2, client.Height / 2));
         // Clamped so a centre in the margin outside the board still maps to a point on it.
         return new PointF(
-            (float)Math.Clamp((double)middle.X, 0, _session.BoardWidth),
-            (float)Math.Clamp((double)middle.Y, 0, _session.BoardHeight));
+            (float)Math.Clamp(middle.X, 0, _session.BoardWidth),
+            (float)Math.Clamp(middle.Y, 0, _session.BoardHeight));
     }
 
     /// <summary>

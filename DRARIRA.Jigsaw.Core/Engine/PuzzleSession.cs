@@ -295,7 +295,7 @@ public sealed class PuzzleSession
     public int BringLoosePiecesToFront()
     {
         var loose = GetLoosePieces();
-        BringToFront(loose.ToArray());
+        BringToFront(loose);
         return loose.Count;
     }
 
