@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing.Drawing2D;
 using System.Linq;
 using DRARIRA.Jigsaw.Core.Engine;
 using DRARIRA.Jigsaw.Core.Model;
@@ -11,14 +13,14 @@ namespace DRARIRA.Jigsaw.App.Drawers;
 /// shown turned to its remembered angle. Pieces can be selected, dragged back out of the drawer,
 /// turned from their context menu, or activated with a double click.
 /// </summary>
-internal sealed class DrawerView : global::System.Windows.Forms.Panel
+internal sealed class DrawerView : Panel
 {
     const int CellPadding = 6;
 
-    static readonly global::System.Drawing.Color CellColor = global::System.Drawing.Color.FromArgb(232, 226, 214);
-    static readonly global::System.Drawing.Color SelectedColor = global::System.Drawing.Color.FromArgb(255, 222, 120);
-    static readonly global::System.Drawing.Color SelectedBorderColor = global::System.Drawing.Color.FromArgb(205, 140, 0);
-    static readonly global::System.Drawing.Color DropColor = global::System.Drawing.Color.FromArgb(230, 160, 30);
+    static readonly Color CellColor = Color.FromArgb(232, 226, 214);
+    static readonly Color SelectedColor = Color.FromArgb(255, 222, 120);
+    static readonly Color SelectedBorderColor = Color.FromArgb(205, 140, 0);
+    static readonly Color DropColor = Color.FromArgb(230, 160, 30);
 
     readonly PuzzleSession _session;
     readonly PieceImageCache _images;
@@ -26,7 +28,7 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
     PieceState? _pressedPiece;
     PieceState? _turningPiece;
     PieceState? _anchor;
-    global::System.Drawing.Point _pressLocation;
+    Point _pressLocation;
     bool _narrowOnRelease;
 
     bool _isDropTarget;
@@ -42,34 +44,34 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         _images = images;
 
         SetStyle(
-            global::System.Windows.Forms.ControlStyles.OptimizedDoubleBuffer |
-            global::System.Windows.Forms.ControlStyles.AllPaintingInWmPaint |
-            global::System.Windows.Forms.ControlStyles.Selectable |
-            global::System.Windows.Forms.ControlStyles.ResizeRedraw |
-            global::System.Windows.Forms.ControlStyles.UserPaint,
+            ControlStyles.OptimizedDoubleBuffer |
+            ControlStyles.AllPaintingInWmPaint |
+            ControlStyles.Selectable |
+            ControlStyles.ResizeRedraw |
+            ControlStyles.UserPaint,
             true);
         AutoScroll = true;
         AccessibleName = "Drawer contents";
         // AutoScrollPosition is negative once scrolled, so drawing adds it and hit testing
         // subtracts it to reach canvas coordinates.
         BackColor = DrawerStyle.ContentsColor;
-        BorderStyle = global::System.Windows.Forms.BorderStyle.FixedSingle;
+        BorderStyle = BorderStyle.FixedSingle;
     }
 
     /// <summary>Raised when pieces leave the drawer or one of them is turned.</summary>
-    public event global::System.EventHandler? PiecesChanged;
+    public event EventHandler? PiecesChanged;
 
     /// <summary>Raised when pieces are double-clicked.</summary>
-    public event global::System.EventHandler<IReadOnlyList<PieceState>>? PiecesActivated;
+    public event EventHandler<IReadOnlyList<PieceState>>? PiecesActivated;
 
     /// <summary>Raised when the user asks for all pieces to be moved to a grid on the board.</summary>
-    public event global::System.EventHandler? GridRequested;
+    public event EventHandler? GridRequested;
 
     /// <summary>Raised whenever the selection changes.</summary>
-    public event global::System.EventHandler? SelectionChanged;
+    public event EventHandler? SelectionChanged;
 
     /// <summary>The drawer this view currently shows, or <c>-1</c> when every drawer is closed.</summary>
-    [global::System.ComponentModel.DesignerSerializationVisibility(global::System.ComponentModel.DesignerSerializationVisibility.Hidden)]
+    [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     public int Drawer
     {
         get => _drawer;
@@ -80,14 +82,14 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
             _anchor = null;
             // A new drawer starts at the top, and the selection and Shift anchor of the old drawer
             // no longer apply.
-            AutoScrollPosition = global::System.Drawing.Point.Empty;
+            AutoScrollPosition = Point.Empty;
             RefreshPieces();
-            SelectionChanged?.Invoke(this, global::System.EventArgs.Empty);
+            SelectionChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
     /// <summary>Whether the drawer is highlighted as the pieces' target while a drag crosses it.</summary>
-    [global::System.ComponentModel.DesignerSerializationVisibility(global::System.ComponentModel.DesignerSerializationVisibility.Hidden)]
+    [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     public bool IsDropTarget
     {
         get => _isDropTarget;
@@ -109,10 +111,10 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
     int CellSize => this.LogicalToDeviceUnits(80);
 
     /// <summary>The number of whole cells per row, based on the canvas width, never fewer than one.</summary>
-    int ColumnCount => global::System.Math.Max(1, ClientSize.Width / CellSize);
+    int ColumnCount => Math.Max(1, ClientSize.Width / CellSize);
 
     IReadOnlyList<PieceState> CurrentPieces =>
-        _drawer >= 0 ? _session.GetDrawerPieces(_drawer) : global::System.Array.Empty<PieceState>();
+        _drawer >= 0 ? _session.GetDrawerPieces(_drawer) : Array.Empty<PieceState>();
 
     /// <summary>
     /// Recalculates the scroll range from the pieces and the canvas width, and redraws. Called after
@@ -132,11 +134,11 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         _selection.IntersectWith(pieces);
 
         // Width 0 keeps horizontal scrolling off, because pieces always wrap to the canvas width.
-        AutoScrollMinSize = new global::System.Drawing.Size(0, rows * CellSize);
+        AutoScrollMinSize = new Size(0, rows * CellSize);
         Invalidate();
         if (_selection.Count != before)
         {
-            SelectionChanged?.Invoke(this, global::System.EventArgs.Empty);
+            SelectionChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
@@ -145,7 +147,7 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
     {
         _selection.UnionWith(CurrentPieces);
         Invalidate();
-        SelectionChanged?.Invoke(this, global::System.EventArgs.Empty);
+        SelectionChanged?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>Clears the selection.</summary>
@@ -157,10 +159,10 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         }
         _selection.Clear();
         Invalidate();
-        SelectionChanged?.Invoke(this, global::System.EventArgs.Empty);
+        SelectionChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    protected override void OnResize(global::System.EventArgs eventargs)
+    protected override void OnResize(EventArgs eventargs)
     {
         base.OnResize(eventargs);
 
@@ -168,7 +170,7 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         RefreshPieces();
     }
 
-    protected override void OnPaint(global::System.Windows.Forms.PaintEventArgs e)
+    protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
         var graphics = e.Graphics;
@@ -180,15 +182,15 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
             var message = _drawer < 0
                 ? "Every drawer is closed.\n\nClick a drawer button to open it."
                 : "This drawer is empty.\n\nDrag loose pieces from the board onto it to store them.";
-            global::System.Windows.Forms.TextRenderer.DrawText(
+            TextRenderer.DrawText(
                 graphics,
                 message,
                 Font,
                 ClientRectangle,
-                global::System.Drawing.Color.FromArgb(70, 60, 50),
-                global::System.Windows.Forms.TextFormatFlags.HorizontalCenter |
-                global::System.Windows.Forms.TextFormatFlags.VerticalCenter |
-                global::System.Windows.Forms.TextFormatFlags.WordBreak);
+                Color.FromArgb(70, 60, 50),
+                TextFormatFlags.HorizontalCenter |
+                TextFormatFlags.VerticalCenter |
+                TextFormatFlags.WordBreak);
         }
         else
         {
@@ -197,7 +199,7 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
 
         if (_isDropTarget)
         {
-            using var pen = new global::System.Drawing.Pen(DropColor, this.LogicalToDeviceUnits(3));
+            using var pen = new Pen(DropColor, this.LogicalToDeviceUnits(3));
             // The inset and the 3-pixel reduction keep the wide outline inside the client area.
             graphics.DrawRectangle(pen, 1, 1, ClientSize.Width - 3, ClientSize.Height - 3);
         }
@@ -212,7 +214,7 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         base.Dispose(disposing);
     }
 
-    protected override void OnMouseDown(global::System.Windows.Forms.MouseEventArgs e)
+    protected override void OnMouseDown(MouseEventArgs e)
     {
         base.OnMouseDown(e);
         Focus();
@@ -223,19 +225,19 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         var piece = HitTest(e.Location);
         if (piece == null)
         {
-            if (e.Button == global::System.Windows.Forms.MouseButtons.Left)
+            if (e.Button == MouseButtons.Left)
             {
                 ClearSelection();
             }
             return;
         }
 
-        if (e.Button == global::System.Windows.Forms.MouseButtons.Right)
+        if (e.Button == MouseButtons.Right)
         {
             ShowPieceMenu(piece, e.Location);
             return;
         }
-        if (e.Button != global::System.Windows.Forms.MouseButtons.Left)
+        if (e.Button != MouseButtons.Left)
         {
             return;
         }
@@ -246,16 +248,16 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         _pressLocation = e.Location;
     }
 
-    protected override void OnMouseMove(global::System.Windows.Forms.MouseEventArgs e)
+    protected override void OnMouseMove(MouseEventArgs e)
     {
         base.OnMouseMove(e);
-        if (_pressedPiece == null || e.Button != global::System.Windows.Forms.MouseButtons.Left)
+        if (_pressedPiece == null || e.Button != MouseButtons.Left)
         {
             return;
         }
 
-        var dragSize = global::System.Windows.Forms.SystemInformation.DragSize;
-        var dragBox = new global::System.Drawing.Rectangle(
+        var dragSize = SystemInformation.DragSize;
+        var dragBox = new Rectangle(
             _pressLocation.X - dragSize.Width / 2,
             _pressLocation.Y - dragSize.Height / 2,
             dragSize.Width,
@@ -271,14 +273,14 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         // later MouseUp would narrow a selection that has already left.
         _pressedPiece = null;
         _narrowOnRelease = false;
-        DoDragDrop(PieceDragData.Create(indices), global::System.Windows.Forms.DragDropEffects.Move);
+        DoDragDrop(PieceDragData.Create(indices), DragDropEffects.Move);
         // After the drag the pieces may have left the drawer, so the layout is rebuilt and
         // listeners are told.
         RefreshPieces();
-        PiecesChanged?.Invoke(this, global::System.EventArgs.Empty);
+        PiecesChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    protected override void OnMouseUp(global::System.Windows.Forms.MouseEventArgs e)
+    protected override void OnMouseUp(MouseEventArgs e)
     {
         base.OnMouseUp(e);
         // A press on one piece of a group that did not turn into a drag narrows the selection to
@@ -291,10 +293,10 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         _narrowOnRelease = false;
     }
 
-    protected override void OnMouseDoubleClick(global::System.Windows.Forms.MouseEventArgs e)
+    protected override void OnMouseDoubleClick(MouseEventArgs e)
     {
         base.OnMouseDoubleClick(e);
-        var piece = e.Button == global::System.Windows.Forms.MouseButtons.Left ? HitTest(e.Location) : null;
+        var piece = e.Button == MouseButtons.Left ? HitTest(e.Location) : null;
         if (piece == null)
         {
             return;
@@ -308,10 +310,10 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         PiecesActivated?.Invoke(this, activated);
     }
 
-    void Select(PieceState piece, global::System.Windows.Forms.Keys modifiers)
+    void Select(PieceState piece, Keys modifiers)
     {
-        var control = (modifiers & global::System.Windows.Forms.Keys.Control) == global::System.Windows.Forms.Keys.Control;
-        var shift = (modifiers & global::System.Windows.Forms.Keys.Shift) == global::System.Windows.Forms.Keys.Shift;
+        var control = (modifiers & Keys.Control) == Keys.Control;
+        var shift = (modifiers & Keys.Shift) == Keys.Shift;
         var pieces = CurrentPieces;
 
         // The range needs an anchor that is still in this drawer. Otherwise Shift falls through to
@@ -326,7 +328,7 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
             {
                 _selection.Clear();
             }
-            for (var i = global::System.Math.Min(from, to); i <= global::System.Math.Max(from, to); i++)
+            for (var i = Math.Min(from, to); i <= Math.Max(from, to); i++)
             {
                 _selection.Add(pieces[i]);
             }
@@ -354,7 +356,7 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         }
 
         Invalidate();
-        SelectionChanged?.Invoke(this, global::System.EventArgs.Empty);
+        SelectionChanged?.Invoke(this, EventArgs.Empty);
     }
 
     void SelectOnly(PieceState piece)
@@ -362,25 +364,25 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         _selection.Clear();
         _selection.Add(piece);
         Invalidate();
-        SelectionChanged?.Invoke(this, global::System.EventArgs.Empty);
+        SelectionChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    void ShowPieceMenu(PieceState piece, global::System.Drawing.Point location)
+    void ShowPieceMenu(PieceState piece, Point location)
     {
-        var menu = new global::System.Windows.Forms.ContextMenuStrip();
-        var turnItem = new global::System.Windows.Forms.ToolStripMenuItem("&Turn Piece");
-        var gridItem = new global::System.Windows.Forms.ToolStripMenuItem("Move &All Pieces to a Grid on the Board");
+        var menu = new ContextMenuStrip();
+        var turnItem = new ToolStripMenuItem("&Turn Piece");
+        var gridItem = new ToolStripMenuItem("Move &All Pieces to a Grid on the Board");
         turnItem.Click += (_, _) => Turn(piece);
-        gridItem.Click += (_, _) => GridRequested?.Invoke(this, global::System.EventArgs.Empty);
-        menu.Items.AddRange(new global::System.Windows.Forms.ToolStripItem[]
+        gridItem.Click += (_, _) => GridRequested?.Invoke(this, EventArgs.Empty);
+        menu.Items.AddRange(new ToolStripItem[]
         {
             turnItem,
-            new global::System.Windows.Forms.ToolStripSeparator(),
+            new ToolStripSeparator(),
             gridItem,
         });
         // The dispose is deferred because disposing the strip inside its own Closed handler would
         // tear it down while it is still raising events.
-        menu.Closed += (_, _) => BeginInvoke(new global::System.Action(menu.Dispose));
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
         menu.Show(this, location);
     }
 
@@ -395,7 +397,7 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         {
             _turningPiece = null;
             Invalidate();
-            PiecesChanged?.Invoke(this, global::System.EventArgs.Empty);
+            PiecesChanged?.Invoke(this, EventArgs.Empty);
         });
     }
 
@@ -411,23 +413,23 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         return -1;
     }
 
-    void DrawPieces(global::System.Drawing.Graphics graphics, IReadOnlyList<PieceState> pieces)
+    void DrawPieces(Graphics graphics, IReadOnlyList<PieceState> pieces)
     {
         var cellSize = CellSize;
         var columns = ColumnCount;
         var scroll = AutoScrollPosition;
 
-        graphics.InterpolationMode = global::System.Drawing.Drawing2D.InterpolationMode.HighQualityBilinear;
-        graphics.PixelOffsetMode = global::System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-        graphics.SmoothingMode = global::System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        graphics.InterpolationMode = InterpolationMode.HighQualityBilinear;
+        graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
+        graphics.SmoothingMode = SmoothingMode.AntiAlias;
 
-        using var cellBrush = new global::System.Drawing.SolidBrush(CellColor);
-        using var selectedBrush = new global::System.Drawing.SolidBrush(SelectedColor);
-        using var selectedPen = new global::System.Drawing.Pen(SelectedBorderColor, 2f);
+        using var cellBrush = new SolidBrush(CellColor);
+        using var selectedBrush = new SolidBrush(SelectedColor);
+        using var selectedPen = new Pen(SelectedBorderColor, 2f);
 
         for (var i = 0; i < pieces.Count; i++)
         {
-            var bounds = new global::System.Drawing.Rectangle(
+            var bounds = new Rectangle(
                 scroll.X + i % columns * cellSize,
                 scroll.Y + i / columns * cellSize,
                 cellSize,
@@ -444,20 +446,20 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
             var picture = _images.GetTurned(piece.Index, piece.Rotation, false);
             // Half the padding is inset on each side, so neighbouring cells are separated by the
             // full CellPadding.
-            var cell = global::System.Drawing.Rectangle.Inflate(bounds, -CellPadding / 2, -CellPadding / 2);
+            var cell = Rectangle.Inflate(bounds, -CellPadding / 2, -CellPadding / 2);
             // The smaller ratio keeps the picture's aspect and fits it inside the cell, with
             // CellPadding left as a margin. The Max(1, …) calls keep the size from reaching zero
             // when the cell is very small.
-            var scale = global::System.Math.Min(
+            var scale = Math.Min(
                 (float)(cell.Width - CellPadding) / picture.Width,
                 (float)(cell.Height - CellPadding) / picture.Height);
-            var width = global::System.Math.Max(1, (int)(picture.Width * scale));
-            var height = global::System.Math.Max(1, (int)(picture.Height * scale));
+            var width = Math.Max(1, (int)(picture.Width * scale));
+            var height = Math.Max(1, (int)(picture.Height * scale));
 
             graphics.FillRectangle(selected ? selectedBrush : cellBrush, cell);
             if (selected)
             {
-                graphics.DrawRectangle(selectedPen, global::System.Drawing.Rectangle.Inflate(cell, -1, -1));
+                graphics.DrawRectangle(selectedPen, Rectangle.Inflate(cell, -1, -1));
             }
 
             if (ReferenceEquals(piece, _turningPiece))
@@ -476,7 +478,7 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         }
     }
 
-    void DrawTurning(global::System.Drawing.Graphics graphics, global::System.Drawing.Bitmap picture, global::System.Drawing.Rectangle cell, int width, int height)
+    void DrawTurning(Graphics graphics, Bitmap picture, Rectangle cell, int width, int height)
     {
         // The transform and clip are saved and restored, so later cells draw untransformed. The
         // clip keeps a turning corner inside its own cell.
@@ -489,7 +491,7 @@ internal sealed class DrawerView : global::System.Windows.Forms.Panel
         graphics.Restore(state);
     }
 
-    PieceState? HitTest(global::System.Drawing.Point location)
+    PieceState? HitTest(Point location)
     {
         // With no drawer open there are no pieces, so nothing can be hit.
         if (_drawer < 0)
