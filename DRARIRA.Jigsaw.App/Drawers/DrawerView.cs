@@ -268,12 +268,12 @@ internal sealed class DrawerView : Panel
         }
 
         // The order follows the drawer's list, not the order the pieces were selected.
-        var indices = CurrentPieces.Where(_selection.Contains).Select(piece => piece.Index);
+        var indexes = CurrentPieces.Where(_selection.Contains).Select(piece => piece.Index);
         // DoDragDrop blocks until the drop ends, so the press state is cleared first. Otherwise a
         // later MouseUp would narrow a selection that has already left.
         _pressedPiece = null;
         _narrowOnRelease = false;
-        DoDragDrop(PieceDragData.Create(indices), DragDropEffects.Move);
+        DoDragDrop(PieceDragData.Create(indexes), DragDropEffects.Move);
         // After the drag the pieces may have left the drawer, so the layout is rebuilt and
         // listeners are told.
         RefreshPieces();
